@@ -125,19 +125,18 @@ namespace Updater
 
                 // 3.5 用ZIP里的新版Updater.exe替换当前更新器
 
-                // 删除旧的更新器文件
-                if (File.Exists(updaterSelfPath))
-                {
-                    File.SetAttributes(updaterSelfPath, FileAttributes.Normal);
-                    File.Delete(updaterSelfPath);
-                }
-
                 // 从ZIP中单独提取Updater.exe到更新器路径
                 using (ZipArchive archive = ZipFile.OpenRead(zipFilePath))
                 {
                     var updaterEntry = archive.GetEntry("Updater.exe");
                     if (updaterEntry != null)
                     {
+                        // 删除旧的更新器文件（仅当ZIP里有新版时）
+                        if (File.Exists(updaterSelfPath))
+                        {
+                            File.SetAttributes(updaterSelfPath, FileAttributes.Normal);
+                            File.Delete(updaterSelfPath);
+                        }
                         updaterEntry.ExtractToFile(updaterSelfPath, overwrite: true);
                     }
                 }
@@ -215,9 +214,11 @@ namespace Updater
             string batPath = Path.Combine(dir, "CleanupTemp.bat");
             string batContent = $@"
             @echo off
+            :retry
             timeout /t 2 /nobreak >nul
             if exist ""{tempUpdaterPath}"" (
                 del /f /q ""{tempUpdaterPath}""
+                if exist ""{tempUpdaterPath}"" goto retry
             )
             del /f /q ""%~f0""
             exit

@@ -47,6 +47,13 @@ namespace Updater.Tests
         {
             Assert.Equal(new[] { "更新成功: 更新完成！程序将自动重启。" }, RunMain(MainProgram, Zip, NoProcess, UpdaterPath));
             AssertUpdated();
+
+            // A package without Updater.exe keeps the updater in place.
+            File.WriteAllText(UpdaterPath, "old updater");
+            using (var zip = ZipFile.Open(Zip, ZipArchiveMode.Create))
+                zip.CreateEntry("data/readme.txt");
+            RunMain(MainProgram, Zip, NoProcess, UpdaterPath);
+            Assert.Equal("old updater", File.ReadAllText(UpdaterPath));
         }
 
         [Fact]
