@@ -13,7 +13,7 @@ namespace Updater
         [STAThread]
         static void Main(string[] args)
         {
-            // 1. 检查并请求管理员权限（核心：保证文件操作有权限）
+            // 检查并请求管理员权限（核心：保证文件操作有权限）
             if (!IsRunAsAdmin())
             {
                 // 询问用户是否以管理员权限重新运行
@@ -35,7 +35,7 @@ namespace Updater
                 }
             }
 
-            // 2. 校验参数（确保不是误双击）
+            // 校验参数（确保不是误双击）
             if (args.Length < 4)
             {
                 string errorMsg = args.Length < 3
@@ -50,7 +50,7 @@ namespace Updater
             string parentId = args[2];
             string updaterSelfPath = args[3];
 
-            // 3. 校验主程序进程ID
+            // 校验主程序进程ID
             if (!int.TryParse(parentId, out int mainProcessId))
             {
                 MessageBox.Show("更新器参数错误：主程序进程ID无效！", "更新失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -60,7 +60,7 @@ namespace Updater
             
             try
             {
-                // 3.2 智能检查并等待主程序退出（捕获进程不存在异常）
+                // 智能检查并等待主程序退出（捕获进程不存在异常）
                 Process mainProcess = null;
                 try
                 {
@@ -123,7 +123,7 @@ namespace Updater
                     }
                 }
 
-                // 3.5 用ZIP里的新版Updater.exe替换当前更新器
+                // 用ZIP里的新版Updater.exe替换当前更新器
 
                 // 从ZIP中单独提取Updater.exe到更新器路径
                 using (ZipArchive archive = ZipFile.OpenRead(zipFilePath))
@@ -141,7 +141,7 @@ namespace Updater
                     }
                 }
 
-                // 3.6 清理ZIP包（无需保留）
+                // 清理ZIP包（无需保留）
                 if (File.Exists(zipFilePath))
                 {
                     File.SetAttributes(zipFilePath, FileAttributes.Normal);
@@ -153,10 +153,10 @@ namespace Updater
                 // 创建批处理清理临时更新器
                 CreateCleanupBatch(exeDir, tempUpdaterPath);
 
-                // 3.6 静默启动更新后的主程序（无需重复申请权限）
+                // 静默启动更新后的主程序（无需重复申请权限）
                 Process.Start(mainExePath);
 
-                // 3.7 更新完成提示
+                // 更新完成提示
                 MessageBox.Show("更新完成！程序将自动重启。", "更新成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (IOException ioEx)
